@@ -11,9 +11,7 @@ using Talletro.Client;
 using Talletro.Identity.Client.Models;
 using Talletro.Identity.Client.Extensions;
 using Talletro.Shared.Extensions;
-using Talletro.Client.Extensions;
 using System.Linq.Expressions;
-using GraphQL.Client.Extensions;
 
 namespace Talletro.Identity.Client.ViewModels
 {

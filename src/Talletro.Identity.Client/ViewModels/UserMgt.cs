@@ -9,8 +9,6 @@ using Talletro.Shared.Models;
 using System.Linq.Expressions;
 using Talletro.Identity.Client.Models;
 using System.ComponentModel;
-using Talletro.Client.Extensions;
-using GraphQL.Client.Extensions;
 using Talletro.Identity.Client.Extensions;
 using Talletro.Shared.Extensions;
 using Talletro.Shared.Graphql;

@@ -6,7 +6,6 @@ using Talletro.Identity.Client.Models;
 using Talletro.Shared;
 using Talletro.Shared.Models;
 using Talletro.Identity.Client.Extensions;
-using GraphQL.Client.Extensions;
 
 namespace Talletro.Identity.Client.ViewModels
 {
@@ -65,10 +64,10 @@ namespace Talletro.Identity.Client.ViewModels
                 return;
             }
 
-            if ((Roles.ItemsSource?.GetChanges(ModelState.Added | ModelState.Modified | ModelState.Removed)?.Count() ?? 0) > 0 &&
-                await _MessageBox.Question("Save?".ToMsg("저장하시겠습니까?")) == MessageBoxResult.YES)
+            if ((Roles.ItemsSource?.GetChanges(ModelState.Added | ModelState.Modified | ModelState.Deleted)?.Count() ?? 0) > 0 &&
+                await _MessageBox.Question("Save?".ToMsg("저장하시겠습니까?")) == MessageBoxResult.Yes)
             {
-                await GraphQLClient.UpdateRoles(Roles.ItemsSource.GetChanges(ModelState.Added | ModelState.Modified | ModelState.Removed));
+                await GraphQLClient.UpdateRoles(Roles.ItemsSource.GetChanges(ModelState.Added | ModelState.Modified | ModelState.Deleted));
                 Load();
             }
         }

@@ -7,10 +7,8 @@ using Talletro.Identity.Client.Models;
 using Talletro.Shared;
 using Talletro.Shared.Models;
 using Talletro.Identity.Client.Extensions;
-using GraphQL.Client.Extensions;
 using GraphQL.Client.Abstractions;
 using Talletro.Shared.Extensions;
-using VagabondK.Extensions;
 
 namespace Talletro.Identity.Client.ViewModels
 {
@@ -61,7 +59,7 @@ namespace Talletro.Identity.Client.ViewModels
             if (e.PropertyName == nameof(CurrentRole) && CurrentRole != null)
             {
                 _FocusHandler.Focus("Roles");
-                CurrentFieldName = nameof(RoleWithPages.IsAllowed);
+                CurrentFieldName = nameof(RolePage.IsAllowed);
             }
         }
 
@@ -138,11 +136,11 @@ namespace Talletro.Identity.Client.ViewModels
                 return;
             }
 
-            var items = Roles?.GetChanges(ModelState.Added | ModelState.Modified | ModelState.Removed);
+            var items = Roles?.GetChanges(ModelState.Added | ModelState.Modified | ModelState.Deleted);
             if ((items != null && items.Any()) && 
-                await _MessageBox.Question("Save?".ToMsg("저장하시겠습니까?")) == MessageBoxResult.YES)
+                await _MessageBox.Question("Save?".ToMsg("저장하시겠습니까?")) == MessageBoxResult.Yes)
             {
-                var rolePages = items.SelectMany(i => i.RolePages.GetChanges(ModelState.Added | ModelState.Modified | ModelState.Removed));
+                var rolePages = items.SelectMany(i => i.RolePages.GetChanges(ModelState.Added | ModelState.Modified | ModelState.Deleted));
                 var mutationBag = new GraphQLMutationBag();
                 mutationBag.DeleteItems(rolePages.Where(i => !i.IsAllowed.HasValue).Cast<RolePage>());
                 mutationBag.UpdateItems(rolePages.Where(i => i.IsAllowed.HasValue).Cast<RolePage>());

@@ -4,13 +4,10 @@ using VagabondK.App;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using GraphQL.Client.Abstractions;
-using GraphQL.Client.Extensions;
 using System.ComponentModel.DataAnnotations;
 using Talletro.Shared.Models;
-using GraphQLParser.AST;
 using System.Linq.Expressions;
 using Talletro.Shared;
-using AutoWrapper.Wrappers;
 using Talletro.Client;
 using Talletro.Shared.Graphql;
 using Talletro.Identity.Client.Models;
@@ -66,7 +63,7 @@ namespace Talletro.Identity.Client.ViewModels
 
         public InstantCommand SaveCommand => GetCommand(Save);
 
-        public InstantCommand<bool?> CheckCommand => GetCommand(Check, value => SelectedUserPages?.Count > 0);
+        public InstantCommand<bool?> CheckCommand => GetCommand<bool?>(Check, value => SelectedUserPages?.Count > 0);
 
         public InstantCommand ReverseCheckCommand => GetCommand(ReverseCheck, () => SelectedUserPages?.Count > 0);
 
