@@ -1,5 +1,6 @@
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
+using System.Text.RegularExpressions;
 using Talletro.Client;
 using Talletro.Identity.Client.Extensions;
 using Talletro.Identity.Client.Interfaces;
@@ -79,9 +80,13 @@ public sealed class JobTests : IDisposable
         var users = Screen<UserMgt>().Users.ItemsSource!;
         Assert.Equal([false, false, false, true, true], users.Select(u => u.IsDeleted));
         Assert.Equal("김 과장", users[2].NickName);
-        Assert.True(await Login("choi", "123456789!"));
+        var passwords = Regex.Matches(_Output.ToString(), @"^(\w+): (\d{12}!)$", RegexOptions.Multiline).ToDictionary(m => m.Groups[1].Value, m => m.Groups[2].Value);
+        Assert.Equal(["choi", "kim"], passwords.Keys);
+        Assert.NotEqual(passwords["choi"], passwords["kim"]);
+        Assert.False(await Login("choi", "123456789!"));
+        Assert.True(await Login("choi", passwords["choi"]));
         Assert.False(await Login("kim", "kim1234!"));
-        Assert.True(await Login("kim", "123456789!"));
+        Assert.True(await Login("kim", passwords["kim"]));
         Assert.False(await Login("lee", "lee1234!"));
     }
 

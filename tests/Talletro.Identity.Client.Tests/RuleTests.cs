@@ -44,6 +44,9 @@ public class RuleTests
         Assert.Equal([ModelState.Modified, ModelState.Modified, ModelState.Added, ModelState.Deleted], roles.GetChanges().Select(r => r.ModelState));
         Assert.Equal(["r3"], roles.GetChanges(ModelState.Deleted).Select(r => r.Id));
         Assert.Equal([roles[0].UserRoles[0]], roles[0].UserRoles.GetChanges());
+
+        roles.Clear();
+        Assert.Equal(["r3", "r1", "r2"], roles.GetChanges(ModelState.Deleted).Select(r => r.Id));
     }
 
     [Fact]

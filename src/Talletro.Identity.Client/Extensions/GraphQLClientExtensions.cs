@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
+using System.Security.Cryptography;
 using System.Threading.Tasks;
 using Talletro.Client;
 using Talletro.Identity.Client.Models;
@@ -41,15 +42,17 @@ public static class GraphQLClientExtensions
         catch (Exception ex) { throw; }
         return successed;
     }
-    public static async Task<bool> ForceResetPassword(this GraphQLClient client, IEnumerable<string> ids)
+    static string NewPassword() => RandomNumberGenerator.GetString("0123456789", 12) + "!";
+
+    public static async Task<Dictionary<string, string>> ForceResetPassword(this GraphQLClient client, IEnumerable<string> ids)
     {
         bool successed = default;
-        IEnumerable<ForceResetPasswordRequest> requests = ids.Select(i => new ForceResetPasswordRequest
+        List<ForceResetPasswordRequest> requests = ids.Select(i => new ForceResetPasswordRequest
         {
             Id = i
-            , Password = "123456789!"
-            , ConfirmPassword = "123456789!"
-        });
+            , Password = NewPassword()
+        }).ToList();
+        requests.ForEach(r => r.ConfirmPassword = r.Password);
         try
         {
             var q = @"mutation resetPassword($requests:[ForceResetPasswordRequestInput]){resetPasswordsByAdmin(requests:$requests)}";
@@ -59,28 +62,28 @@ public static class GraphQLClientExtensions
             successed = data["resetPasswordsByAdmin"]?.ToObject<bool?>() == true;
         }
         catch (Exception ex) { throw; }
-        return successed;
+        return successed ? requests.ToDictionary(r => r.Id, r => r.Password) : new();
     }
 
-    public static async Task UpdateUsers(this GraphQLClient client, IEnumerable<User> items)
+    public static async Task<Dictionary<string, string>> UpdateUsers(this GraphQLClient client, IEnumerable<User> items)
     {
         string query = @"mutation updateUsers($registers:[RegisterRequestInput],$updateUsers:[UpdateUserRequestInput]){
 registerUsers(requests:$registers) updateUsers(users:$updateUsers){lastModifiedOn}}";
 
         try
         {
-            IEnumerable<RegisterRequest> registers = items.Where(u => u.ModelState == ModelState.Added)
+            List<RegisterRequest> registers = items.Where(u => u.ModelState == ModelState.Added)
                 .Select(i => new RegisterRequest
                 {
                     Email = i.Email
                     , UserName = i.UserName
                     , NickName = i.NickName
-                    , Password = "123456789!"
-                    , ConfirmPassword = "123456789!"
+                    , Password = NewPassword()
                     , PhoneNumber = i.PhoneNumber
                     , ActivateUser = i.IsActive
                     , AutoConfirmEmail = i.EmailConfirmed
-                });
+                }).ToList();
+            registers.ForEach(r => r.ConfirmPassword = r.Password);
             IEnumerable<UpdateUserRequest> updated = items.Where(u => (ModelState.Modified | ModelState.Deleted).HasFlag(u.ModelState))
                 .Select(i => new UpdateUserRequest
                 {
@@ -93,6 +96,7 @@ registerUsers(requests:$registers) updateUsers(users:$updateUsers){lastModifiedO
                 });
             var variables = new { registers, updateUsers = updated };
             var data = await client.SendMutationAsync(query, variables, "updateUsers");
+            return registers.ToDictionary(r => r.UserName, r => r.Password);
         }
         catch (Exception ex) { throw; }
     }

@@ -109,7 +109,7 @@ namespace Talletro.Identity.Client.ViewModels
             if (!_ViewValidator.DoValidate()) return;
             if (Users.ItemsSource?.GetChanges()?.Count() is > 0 && await _MessageBox.Question("Save?".ToMsg("저장하시겠습니까?")) == MessageBoxResult.Yes)
             {
-                await GraphQLClient.UpdateUsers(Users.ItemsSource.GetChanges());
+                await ShowPasswords(await GraphQLClient.UpdateUsers(Users.ItemsSource.GetChanges()));
                 Load();
             }
         }
@@ -118,8 +118,15 @@ namespace Talletro.Identity.Client.ViewModels
             if (!_ViewValidator.DoValidate()) return;
             if (await _MessageBox.Question("ResetPassword?".ToMsg("비밀번호를 초기화 하시겠습니까?")) == MessageBoxResult.Yes)
             {
-                await GraphQLClient.ForceResetPassword(Users.SelectedItems.Select(i => i.Id));
+                var users = Users.SelectedItems.ToArray();
+                var passwords = await GraphQLClient.ForceResetPassword(users.Select(i => i.Id));
+                await ShowPasswords(users.Where(i => passwords.ContainsKey(i.Id)).ToDictionary(i => i.UserName, i => passwords[i.Id]));
             }
+        }
+        async Task ShowPasswords(Dictionary<string, string> passwords)
+        {
+            if (passwords.Count > 0)
+                await _MessageBox.Show(string.Join(Environment.NewLine, passwords.Select(p => $"{p.Key}: {p.Value}").Prepend("TemporaryPassword".ToMsg("임시 비밀번호"))));
         }
         bool CanResetPassword()
         {

@@ -50,6 +50,17 @@ public class ModelCollection<T> : ObservableCollection<T>, IModelCollection wher
         }
         base.RemoveItem(index);
     }
+
+    protected override void ClearItems()
+    {
+        if (_UseTraceDataChanges)
+            foreach (var item in this.Where(i => i.ModelState != ModelState.Added))
+            {
+                item.ModelState = ModelState.Deleted;
+                _DeletedItems.Add(item);
+            }
+        base.ClearItems();
+    }
 }
 
 public static class ModelCollectionExtensions
