@@ -3,12 +3,7 @@ using System.Windows.Input;
 
 namespace VagabondK.App;
 
-public interface IInstantCommand : ICommand
-{
-    void RaiseCanExecuteChanged();
-}
-
-public class InstantCommand<T> : IInstantCommand
+public class InstantCommand<T> : ICommand
 {
     readonly Action<T> _Execute;
     readonly Func<T, bool>? _CanExecute;

@@ -95,7 +95,7 @@ registerUsers(requests:$registers) updateUsers(users:$updateUsers){lastModifiedO
                     , IsDeleted = i.IsDeleted
                 });
             var variables = new { registers, updateUsers = updated };
-            var data = await client.SendMutationAsync(query, variables, "updateUsers");
+            await client.SendMutationAsync(query, variables, "updateUsers");
             return registers.ToDictionary(r => r.UserName, r => r.Password);
         }
         catch (Exception ex) { throw; }

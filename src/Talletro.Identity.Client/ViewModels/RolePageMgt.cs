@@ -33,8 +33,8 @@ namespace Talletro.Identity.Client.ViewModels
 
             SelectedRolePages.CollectionChanged += (sender, args) =>
             {
-                ((IInstantCommand)CheckCommand)?.RaiseCanExecuteChanged();
-                ((IInstantCommand)ReverseCheckCommand)?.RaiseCanExecuteChanged();
+                CheckCommand?.RaiseCanExecuteChanged();
+                ReverseCheckCommand?.RaiseCanExecuteChanged();
             };
 
             AppDefinitions.CurrentItemChanged += (sender, e) => Load();
@@ -142,8 +142,8 @@ namespace Talletro.Identity.Client.ViewModels
             {
                 var rolePages = items.SelectMany(i => i.RolePages.GetChanges(ModelState.Added | ModelState.Modified | ModelState.Deleted));
                 var mutationBag = new GraphQLMutationBag();
-                mutationBag.DeleteItems(rolePages.Where(i => !i.IsAllowed.HasValue).Cast<RolePage>());
-                mutationBag.UpdateItems(rolePages.Where(i => i.IsAllowed.HasValue).Cast<RolePage>());
+                mutationBag.DeleteItems(rolePages.Where(i => !i.IsAllowed.HasValue));
+                mutationBag.UpdateItems(rolePages.Where(i => i.IsAllowed.HasValue));
 
                 GraphQLClient.Client = _BizGraphQLClient;
                 await GraphQLClient.SaveItems(mutationBag);

@@ -108,8 +108,8 @@ namespace Talletro.Identity.Client.ViewModels
             if (changes?.Any() == true && await _MessageBox.Question("Save?".ToMsg("저장하시겠습니까?")) == MessageBoxResult.Yes)
             {
                 IEnumerable<UserRoleCheck> userRoles = changes.SelectMany(i => i.UserRoles.GetChanges());
-                IEnumerable<UserRole> deletedUserRoles = userRoles.Where(i => !i.Used).Cast<UserRole>();
-                IEnumerable<UserRole> newUserRoles = userRoles.Where(i => i.Used).Cast<UserRole>();
+                IEnumerable<UserRole> deletedUserRoles = userRoles.Where(i => !i.Used);
+                IEnumerable<UserRole> newUserRoles = userRoles.Where(i => i.Used);
                 await GraphQLClient.UpdateUserRoles(deletedUserRoles, newUserRoles);
                 Load();
             }

@@ -153,8 +153,8 @@ namespace Talletro.Identity.Client.ViewModels
             {
                 var userPages = changedUsers.SelectMany(i => i.UserPages.GetChanges());
                 var saveBag = new GraphQLMutationBag()
-                    .DeleteItems(userPages.Where(i => i.IsAllowed == null).Cast<UserPage>())
-                    .UpdateItems(userPages.Where(i => i.IsAllowed != null).Cast<UserPage>(), useTraceDataChanges: false)
+                    .DeleteItems(userPages.Where(i => i.IsAllowed == null))
+                    .UpdateItems(userPages.Where(i => i.IsAllowed != null), useTraceDataChanges: false)
                     ;
 
                 GraphQLClient.Client = _BizGraphQLClient;

@@ -117,8 +117,8 @@ namespace Talletro.Identity.Client.ViewModels
             if (questionResult)
             {
                 var changedUserRoles = changedUsers.SelectMany(i => i.UserRoles.GetChanges());
-                var deletedUserRoles = changedUserRoles.Where(i => i.Used == false).Cast<UserRole>();
-                var addedUserRoles = changedUserRoles.Where(i => i.Used == true).Cast<UserRole>();
+                var deletedUserRoles = changedUserRoles.Where(i => i.Used == false);
+                var addedUserRoles = changedUserRoles.Where(i => i.Used == true);
 
 
                 await GraphQLClient.UpdateUserRoles(deletedUserRoles, addedUserRoles);
