@@ -12,7 +12,7 @@ using Talletro.Shared.Models;
 
 namespace Talletro.Identity.Client.Tests;
 
-public sealed class JobTests : IDisposable
+public sealed class ShellTests : IDisposable
 {
     readonly WebApplicationFactory<Program> _Server = new();
     readonly StringWriter _Output = new();
