@@ -42,24 +42,24 @@ public class ModelCollection<T> : ObservableCollection<T>, IModelCollection wher
 
     protected override void RemoveItem(int index)
     {
-        var item = this[index];
-        if (_UseTraceDataChanges && item.ModelState != ModelState.Added)
-        {
-            item.ModelState = ModelState.Deleted;
-            _DeletedItems.Add(item);
-        }
+        TrackRemoval(this[index]);
         base.RemoveItem(index);
     }
 
     protected override void ClearItems()
     {
-        if (_UseTraceDataChanges)
-            foreach (var item in this.Where(i => i.ModelState != ModelState.Added))
-            {
-                item.ModelState = ModelState.Deleted;
-                _DeletedItems.Add(item);
-            }
+        foreach (var item in this)
+            TrackRemoval(item);
         base.ClearItems();
+    }
+
+    void TrackRemoval(T item)
+    {
+        if (_UseTraceDataChanges && item.ModelState != ModelState.Added)
+        {
+            item.ModelState = ModelState.Deleted;
+            _DeletedItems.Add(item);
+        }
     }
 }
 
